@@ -1,0 +1,13 @@
+namespace Telraria.Core.Enums;
+
+/// <summary>
+/// The states a single call passes through.
+/// </summary>
+public enum CallState
+{
+    Dialing,
+    Ringing,
+    Active,
+    OnHold,
+    Ended,
+}

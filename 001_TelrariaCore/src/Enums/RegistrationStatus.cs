@@ -1,0 +1,12 @@
+namespace Telraria.Core.Enums;
+
+/// <summary>
+/// State of the account's registration with the provider.
+/// </summary>
+public enum RegistrationStatus
+{
+    Disconnected,
+    Connecting,
+    Registered,
+    Failed,
+}
