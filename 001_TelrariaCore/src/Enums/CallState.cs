@@ -5,7 +5,7 @@ namespace Telraria.Core.Enums;
 /// </summary>
 public enum CallState
 {
-    Dialing,
+    Initiating,
     Ringing,
     Active,
     OnHold,

@@ -5,8 +5,8 @@ namespace Telraria.Core.Enums;
 /// </summary>
 public enum RegistrationStatus
 {
-    Disconnected,
-    Connecting,
+    Unregistered,
+    Registering,
     Registered,
     Failed,
 }

@@ -20,7 +20,7 @@ public sealed class RegistrationStatusToBrushConverter : IValueConverter
         {
             RegistrationStatus.Registered => "SuccessBrush",
             RegistrationStatus.Registering => "WarningBrush",
-            RegistrationStatus.Error => "DangerBrush",
+            RegistrationStatus.Failed => "DangerBrush",
             _ => "TextDisabledBrush",
         };
 

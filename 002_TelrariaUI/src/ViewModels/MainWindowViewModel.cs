@@ -273,7 +273,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // Ringback is re-evaluated on every call state change, so any state other than
             // outbound Initiating or Ringing stops it, including a null call.
             UpdateRingback(call);
-            if (call == null || call.State == CallState.Terminated)
+            if (call == null || call.State == CallState.Ended)
             {
                 _incomingPopup?.Close();
                 _incomingPopup = null;
@@ -286,7 +286,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             }
             // An inbound call that reaches Established was answered, possibly from the popup
             // itself, so the popup is no longer needed.
-            if (call.Direction == CallDirection.Inbound && call.State == CallState.Established)
+            if (call.Direction == CallDirection.Incoming && call.State == CallState.Active)
             {
                 _incomingPopup?.Close();
                 _incomingPopup = null;
@@ -390,7 +390,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
         var anyActive = _accounts.Accounts
             .Select(a => _accounts.GetSession(a.Id)?.ActiveCall)
-            .Any(c => c != null && c.State != CallState.Terminated);
+            .Any(c => c != null && c.State != CallState.Ended);
         // A live call on any account keeps the current content, so a registration refresh never
         // replaces the active-call view with the dialpad.
         if (anyActive) return;
@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private void UpdateRingback(Call? call)
     {
-        if (call?.Direction == CallDirection.Outbound &&
+        if (call?.Direction == CallDirection.Outgoing &&
             (call.State == CallState.Initiating || call.State == CallState.Ringing))
         {
             _ringback.Start();
