@@ -260,7 +260,11 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private void OnRegistrationStatusChanged(object? sender, AccountSourcedEventArgs<RegistrationStatusChangedEventArgs> e)
     {
-        _dispatcher.Post(RefreshFromManager);
+        _dispatcher.Post(() =>
+        {
+            LastErrorReason = e.Args.Reason;
+            RefreshFromManager();
+        });
     }
 
     private void OnCallStateChanged(object? sender, AccountSourcedEventArgs<CallStateChangedEventArgs> e)
