@@ -26,7 +26,6 @@ public sealed class ViewModelTests
 
         foreach (var key in new[] { "1", "0", "0", "2", "9" }) dialpad.PressKeyCommand.Execute(key);
         dialpad.DeleteLastCommand.Execute(null);
-        Assert.True(dialpad.IsReady);
         await dialpad.DialCommand.ExecuteAsync(null);
 
         var incoming = await far.IncomingCall();

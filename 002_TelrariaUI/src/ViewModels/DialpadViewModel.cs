@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Telraria.Core.Enums;
 using Telraria.Core.Services;
 using Telraria.UI.Services.Audio;
 using Microsoft.Extensions.Logging;
@@ -27,9 +26,6 @@ public sealed partial class DialpadViewModel : ObservableObject
     [ObservableProperty] private string? _hint;
 
     public ReadOnlyObservableCollection<string> RecentDestinations { get; }
-
-    /// <summary>True while the default account is registered.</summary>
-    public bool IsReady => _accounts.DefaultSession?.Status == RegistrationStatus.Registered;
 
     public DialpadViewModel(
         IAccountManager accounts,
@@ -61,12 +57,8 @@ public sealed partial class DialpadViewModel : ObservableObject
         }
     }
 
-    /// <summary>Registration changed somewhere: IsReady is read again and an old hint goes.</summary>
-    public void NotifyExternalStateChanged()
-    {
-        Hint = null;
-        OnPropertyChanged(nameof(IsReady));
-    }
+    /// <summary>Registration changed somewhere, so a hint about the default account may be stale.</summary>
+    public void NotifyExternalStateChanged() => Hint = null;
 
     [RelayCommand]
     private void PressKey(string key)
