@@ -30,6 +30,8 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
     /// it, because C# cannot await inside a lock.
     /// </summary>
     private readonly object _gate = new();
+    /// <summary>Serialises saves, so the last one to write holds the newest snapshot.</summary>
+    private readonly object _saveGate = new();
     private readonly List<AccountSession> _sessions = new();
 
     public AccountManager(IConfiguration configuration, ILoggerFactory loggerFactory)
@@ -369,11 +371,12 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
 
     private void SaveToDisk()
     {
+        lock (_saveGate)
         try
         {
             List<AccountConfig> snapshot;
-            // Only copying happens under the lock; encryption and the file write happen outside
-            // it.
+            // Only copying happens under _gate; encryption and the file write happen outside it,
+            // under _saveGate.
             lock (_gate) snapshot = _sessions.Select(s => s.Config).ToList();
             var stored = new StorageV2
             {

@@ -29,6 +29,7 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
     private readonly ILogger<ActiveCallViewModel> _logger;
     private readonly DispatcherTimer _timer;
     private ISipService? _sipService;
+    private Guid _callId;
 
     [ObservableProperty] private string _remotePartyDisplay = string.Empty;
     [ObservableProperty] private string? _remotePartySubLine;          // only set when contact resolved
@@ -85,6 +86,7 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
                 ConsultationStateText = string.Empty;
                 CanCompleteTransfer = false;
                 IsTransferring = false;
+                CompleteTransferCommand.NotifyCanExecuteChanged();
                 return;
             }
 
@@ -117,6 +119,7 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
 
         _sipService = session;
         _sipService.ConsultationStateChanged += OnConsultationStateChanged;
+        _callId = call.Id;
 
         RemotePartyDisplay = PhoneFormatter.Format(call.RemoteParty);
         RemotePartySubLine = null;
@@ -125,10 +128,10 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
         _timer.Start();
         // Fire-and-forget. The formatted number shows at once and is replaced if a contact
         // matches. Lookup errors are logged inside the method, never thrown.
-        _ = ResolveContactAsync(call.RemoteParty);
+        _ = ResolveContactAsync(call.RemoteParty, call.Id);
     }
 
-    private async Task ResolveContactAsync(string remoteParty)
+    private async Task ResolveContactAsync(string remoteParty, Guid callId)
     {
         try
         {
@@ -138,6 +141,8 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
 
             _dispatcher.Post(() =>
             {
+                // A lookup that finishes after the panel was rebound to another call is dropped.
+                if (_callId != callId) return;
                 RemotePartyDisplay = contact.Name;
                 // Show the formatted number as a secondary line (small, low-contrast).
                 RemotePartySubLine = PhoneFormatter.Format(remoteParty);

@@ -48,6 +48,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     private IncomingCallView? _incomingPopup;
     private Guid? _incomingAccountId;
+    private Guid? _activeCallAccountId;
 
     public bool IsRustDeskAvailable => _externalTools.IsRustDeskAvailable;
 
@@ -279,9 +280,16 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             UpdateRingback(call);
             if (call == null || call.State == CallState.Ended)
             {
-                _incomingPopup?.Close();
-                _incomingPopup = null;
-                _incomingAccountId = null;
+                // Only the popup of the account whose call ended is closed; another account's
+                // ringing call keeps its popup.
+                if (_incomingAccountId == e.AccountId)
+                {
+                    _incomingPopup?.Close();
+                    _incomingPopup = null;
+                    _incomingAccountId = null;
+                }
+                // The call view of another account's live call stays.
+                if (CurrentContent is ActiveCallViewModel && _activeCallAccountId != e.AccountId) return;
                 (CurrentContent as IDisposable)?.Dispose();
                 // After a call ends the dialpad is shown only when the aggregate status is
                 // Registered; otherwise the content area is left empty, matching RefreshContent.
@@ -290,7 +298,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             }
             // An inbound call that reaches Established was answered, possibly from the popup
             // itself, so the popup is no longer needed.
-            if (call.Direction == CallDirection.Incoming && call.State == CallState.Active)
+            if (call.Direction == CallDirection.Incoming && call.State == CallState.Active &&
+                _incomingAccountId == e.AccountId)
             {
                 _incomingPopup?.Close();
                 _incomingPopup = null;
@@ -298,10 +307,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             }
 
             // An existing active-call view is updated in place instead of being rebuilt, so it
-            // keeps its bindings for the whole call.
+            // keeps its bindings for the whole call; another account's call leaves it as it is.
             if (CurrentContent is ActiveCallViewModel active)
             {
-                active.ApplyCallSnapshot(call);
+                if (_activeCallAccountId == e.AccountId) active.ApplyCallSnapshot(call);
             }
             else
             {
@@ -313,6 +322,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 vm.BindTo(session, call);
                 (CurrentContent as IDisposable)?.Dispose();
                 CurrentContent = vm;
+                _activeCallAccountId = e.AccountId;
             }
         });
     }

@@ -86,6 +86,9 @@ public sealed class DtmfTonePlayer : IDtmfTonePlayer, IDisposable
                 // Fail silently so the phone UI is never blocked; log at
                 // Debug only to avoid noise on machines without speakers.
                 _logger.LogDebug(ex, "DTMF playback failed for {Digit}", digit);
+                // A device that failed to open is dropped, so the next digit tries again.
+                _waveOut?.Dispose();
+                _waveOut = null;
             }
         }
     }
