@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Telraria.Core.Database;
-using Telraria.Core.Enums;
 using Telraria.Core.Events;
 using Telraria.Core.Models;
-using Microsoft.Data.Sqlite;
 
 namespace Telraria.Core.Services;
 

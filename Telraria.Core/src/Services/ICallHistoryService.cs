@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Telraria.Core.Models;
-using Microsoft.Data.Sqlite;
 
 namespace Telraria.Core.Services;
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Telraria.Core.Enums;
@@ -148,7 +147,6 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
 
     public async Task UpdateAccountAsync(Guid id, string username, string password, string displayName, CancellationToken cancellationToken = default)
     {
-        AccountConfig? updated = null;
         AccountSession session;
         lock (_gate)
         {
@@ -156,8 +154,7 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
             if (idx < 0)
                 return;
             // Only credentials and name change; IsDefault and IsEnabled keep their current values.
-            updated = _sessions[idx].Config with { Username = username, Password = password, DisplayName = displayName };
-            session = _sessions[idx].WithConfig(updated);
+            session = _sessions[idx].WithConfig(_sessions[idx].Config with { Username = username, Password = password, DisplayName = displayName });
             _sessions[idx] = session;
         }
         SaveToDisk();
@@ -194,8 +191,7 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
             // Handlers are detached before disposing, so events raised during shutdown are not
             // forwarded with a removed account id.
             UnsubscribeSession(removed);
-            // Throws InvalidCastException if the service does not implement IAsyncDisposable.
-            await ((IAsyncDisposable)removed.Service).DisposeAsync().ConfigureAwait(false);
+            await removed.Service.DisposeAsync().ConfigureAwait(false);
         }
         SaveToDisk();
         AccountsChanged?.Invoke(this, EventArgs.Empty);
@@ -205,8 +201,7 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
     {
         lock (_gate)
         {
-            bool found = _sessions.Any(s => s.Config.Id == id);
-            if (!found)
+            if (!_sessions.Any(s => s.Config.Id == id))
                 return;
             for (int i = 0; i < _sessions.Count; i++)
             {
@@ -267,8 +262,7 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
         // transport name is matched case-insensitively.
         var server = section["DefaultSipServer"] ?? "pbx.example";
         var port = int.TryParse(section["DefaultSipPort"], out var p) ? p : 5060;
-        var transportStr = section["DefaultSipTransport"];
-        var transport = Enum.TryParse<SipTransport>(transportStr, ignoreCase: true, out var t)
+        var transport = Enum.TryParse<SipTransport>(section["DefaultSipTransport"], ignoreCase: true, out var t)
             ? t
             : SipTransport.Udp;
         return new SipAccount(server, port, cfg.Username, cfg.Password, transport, cfg.DisplayName);
@@ -439,7 +433,7 @@ public sealed class AccountManager : IAccountManager, IAsyncDisposable
             // undisposed.
             try
             {
-                await ((IAsyncDisposable)session.Service).DisposeAsync().ConfigureAwait(false);
+                await session.Service.DisposeAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {

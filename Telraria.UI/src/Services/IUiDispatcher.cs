@@ -1,6 +1,3 @@
-using System.Windows;
-using Microsoft.Extensions.Logging;
-
 namespace Telraria.UI.Services;
 
 /// <summary>
