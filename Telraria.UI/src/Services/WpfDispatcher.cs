@@ -6,15 +6,15 @@ public sealed class WpfDispatcher : IUiDispatcher
 {
     public void Post(Action action)
     {
-        var dispatcher = Application.Current;
+        var application = Application.Current;
         // With no WPF Application, such as during shutdown or outside the app, the action runs
         // inline on the caller's thread.
-        if (dispatcher == null)
+        if (application == null)
         {
             action();
             return;
         }
         // Queued asynchronously; Post returns before the action runs.
-        dispatcher.Dispatcher.BeginInvoke(action);
+        application.Dispatcher.BeginInvoke(action);
     }
 }

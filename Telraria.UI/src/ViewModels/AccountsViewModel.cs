@@ -1,7 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
+using Telraria.Core.Enums;
 using Telraria.Core.Events;
 using Telraria.Core.Models;
 using Telraria.Core.Services;
@@ -57,7 +57,7 @@ public sealed partial class AccountsViewModel : ObservableObject, IDisposable
             var session = _manager.GetSession(c.Id);
             // A missing session counts as Unregistered, so the row then reads "Desconectado" or
             // "Desabilitado" depending on whether the account is enabled.
-            var status = session?.Status ?? Core.Enums.RegistrationStatus.Unregistered;
+            var status = session?.Status ?? RegistrationStatus.Unregistered;
             _items.Add(new AccountRowViewModel(c, status));
         }
         IsEmpty = _items.Count == 0;
@@ -110,14 +110,14 @@ public sealed partial class AccountsViewModel : ObservableObject, IDisposable
 
 public sealed class AccountRowViewModel
 {
-    public AccountRowViewModel(AccountConfig config, Core.Enums.RegistrationStatus status)
+    public AccountRowViewModel(AccountConfig config, RegistrationStatus status)
     {
         Config = config;
         Status = status;
     }
 
     public AccountConfig Config { get; }
-    public Core.Enums.RegistrationStatus Status { get; }
+    public RegistrationStatus Status { get; }
 
     /// <summary>
     /// A blank display name falls back to the extension, e.g. user "201" shows "Ramal 201".
@@ -128,11 +128,11 @@ public sealed class AccountRowViewModel
 
     public string StatusLabel => Status switch
     {
-        Core.Enums.RegistrationStatus.Registered => "Registrado",
-        Core.Enums.RegistrationStatus.Registering => "Conectando…",
-        Core.Enums.RegistrationStatus.Failed => "Falha no registro",
-        Core.Enums.RegistrationStatus.Unregistered when Config.IsEnabled => "Desconectado",
-        Core.Enums.RegistrationStatus.Unregistered => "Desabilitado",
+        RegistrationStatus.Registered => "Registrado",
+        RegistrationStatus.Registering => "Conectando…",
+        RegistrationStatus.Failed => "Falha no registro",
+        RegistrationStatus.Unregistered when Config.IsEnabled => "Desconectado",
+        RegistrationStatus.Unregistered => "Desabilitado",
         _ => "—"
     };
 }

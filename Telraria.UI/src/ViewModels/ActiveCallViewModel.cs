@@ -165,10 +165,7 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
         {
             0 => "?",
             1 => parts[0][..Math.Min(2, parts[0].Length)].ToUpperInvariant(),
-            _ => (parts[0][0], parts[^1][0]) switch
-            {
-                var (a, b) => $"{a}{b}".ToUpperInvariant(),
-            },
+            _ => $"{parts[0][0]}{parts[^1][0]}".ToUpperInvariant(),
         };
     }
 
@@ -365,10 +362,7 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
         {
             0 => "?",
             1 => parts[0][..Math.Min(2, parts[0].Length)].ToUpperInvariant(),
-            _ => (parts[0][0], parts[^1][0]) switch
-            {
-                var (a, b) => $"{a}{b}".ToUpperInvariant(),
-            },
+            _ => $"{parts[0][0]}{parts[^1][0]}".ToUpperInvariant(),
         };
     }
 }

@@ -202,11 +202,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             (CurrentContent as IDisposable)?.Dispose();
             CurrentContent = dialpad;
         });
-        vm.EditRequested += (_, contact) => _dispatcher.Post(() =>
-        {
-            if (contact is null) OpenContactEditor(null, null);
-            else OpenContactEditor(contact, null);
-        });
+        vm.EditRequested += (_, contact) => _dispatcher.Post(() => OpenContactEditor(contact, null));
         (CurrentContent as IDisposable)?.Dispose();
         CurrentContent = vm;
     }
@@ -296,7 +292,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 CurrentContent = Status == RegistrationStatus.Registered ? BuildDialpad() : null;
                 return;
             }
-            // An inbound call that reaches Established was answered, possibly from the popup
+            // An inbound call that reaches Active was answered, possibly from the popup
             // itself, so the popup is no longer needed.
             if (call.Direction == CallDirection.Incoming && call.State == CallState.Active &&
                 _incomingAccountId == e.AccountId)
