@@ -357,12 +357,6 @@ public sealed partial class ActiveCallViewModel : ObservableObject, IDisposable
         if (digits.Length >= 2 && digits.Length == remoteParty.Replace(" ", "").Replace("-", "").Replace("(", "").Replace(")", "").Length)
             return digits[^Math.Min(2, digits.Length)..];
 
-        var parts = remoteParty.Split(new[] { ' ', '-', '_' }, StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length switch
-        {
-            0 => "?",
-            1 => parts[0][..Math.Min(2, parts[0].Length)].ToUpperInvariant(),
-            _ => $"{parts[0][0]}{parts[^1][0]}".ToUpperInvariant(),
-        };
+        return ExtractInitialsFromName(remoteParty);
     }
 }
