@@ -276,14 +276,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             UpdateRingback(call);
             if (call == null || call.State == CallState.Ended)
             {
-                // Only the popup of the account whose call ended is closed; another account's
-                // ringing call keeps its popup.
-                if (_incomingAccountId == e.AccountId)
-                {
-                    _incomingPopup?.Close();
-                    _incomingPopup = null;
-                    _incomingAccountId = null;
-                }
+                CloseIncomingPopupOf(e.AccountId);
                 // The call view of another account's live call stays.
                 if (CurrentContent is ActiveCallViewModel && _activeCallAccountId != e.AccountId) return;
                 (CurrentContent as IDisposable)?.Dispose();
@@ -294,13 +287,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             }
             // An inbound call that reaches Active was answered, possibly from the popup
             // itself, so the popup is no longer needed.
-            if (call.Direction == CallDirection.Incoming && call.State == CallState.Active &&
-                _incomingAccountId == e.AccountId)
-            {
-                _incomingPopup?.Close();
-                _incomingPopup = null;
-                _incomingAccountId = null;
-            }
+            if (call.Direction == CallDirection.Incoming && call.State == CallState.Active)
+                CloseIncomingPopupOf(e.AccountId);
 
             // An existing active-call view is updated in place instead of being rebuilt, so it
             // keeps its bindings for the whole call; another account's call leaves it as it is.
@@ -321,6 +309,18 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
                 _activeCallAccountId = e.AccountId;
             }
         });
+    }
+
+    /// <summary>
+    /// Only the popup of the given account is closed; another account's ringing call keeps its
+    /// popup.
+    /// </summary>
+    private void CloseIncomingPopupOf(Guid accountId)
+    {
+        if (_incomingAccountId != accountId) return;
+        _incomingPopup?.Close();
+        _incomingPopup = null;
+        _incomingAccountId = null;
     }
 
     private void RefreshFromManager()
